@@ -364,8 +364,8 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 	}
 	private void QuickLootStaminaChanged(float before, float after, string source)
 	{
-		// On the very first call, the fallback is StaminaManager's max.
-		float oldStamina = PlayerPrefs.HasKey("AnalyticsLastQuickLootStamina") ? PlayerPrefs.GetFloat("AnalyticsLastQuickLootStamina") : StaminaManager.Instance.GetStaminaMax();
+		// On the very first call, the fallback is the quick-loot max.
+		float oldStamina = PlayerPrefs.HasKey("AnalyticsLastQuickLootStamina") ? PlayerPrefs.GetFloat("AnalyticsLastQuickLootStamina") : QuickLootStaminaManager.Instance.GetQuickLootStaminaMax();
 		float staminaChange = before - oldStamina;
 		if (staminaChange > 0)
 			StaminaChangeTracking("quickLootEnergy", (float)staminaChange, before, "regeneration");
@@ -632,7 +632,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 
 	private void PetSold(Pet pet, string source)
 	{
-		TrackingEvent trackingEvent = new TrackingEvent("pet_upgraded");
+		TrackingEvent trackingEvent = new TrackingEvent("pet_sold");
 		trackingEvent.Payload["source"] = source;
 		trackingEvent.Payload["pet_name"] = pet.id;
 		trackingEvent.Payload["pet_rarity"] = pet.rarity;
@@ -826,9 +826,9 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 
 	/// <summary>
 	/// Runs for the life of the object, once every 10 real seconds. While logged in with a
-	/// non-empty queue, it serialises the batch to UTF-8, then clears the queue, the drop counter
-	/// and the offline tracking, and forces a save. While logged out with events pending, it
-	/// accumulates offline time instead.
+	/// non-empty queue, it serialises the batch to UTF-8, posts it to the url when one is set,
+	/// then clears the queue, the drop counter and the offline tracking, and forces a save. While
+	/// logged out with events pending, it accumulates offline time instead.
 	/// </summary>
 	public IEnumerator SendBatch()
 	{
@@ -846,6 +846,8 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 				}
 				UTF8Encoding encoding = new UTF8Encoding();
 				byte[] bytes = encoding.GetBytes(stringData);
+				if (m_url != null)
+					new WWW(m_url, bytes);
 				// The queue and counters are reset before the forced save, so tracking_queue.dat
 				// is rewritten empty.
 				m_batch.Clear();
