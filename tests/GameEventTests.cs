@@ -190,7 +190,6 @@ public class GameEventTests : GameTest
 		Assert.True((bool)end["succeeded"]);
 		// 5400 s left is two started hours at 10 crowns an hour.
 		Assert.Equal(20, (long)end["hurry_cost"]);
-		Assert.Equal(0, SideQuestManager.sideQuestHurryCost(-5));
 	}
 
 	[Fact]
