@@ -200,7 +200,12 @@ namespace UnityEngine
 		/// </summary>
 		public static string persistentDataPath
 		{
-			get { return s_persistentDataPath ?? (persistentDataPath = Path.Combine(AppContext.BaseDirectory, "persistent")); }
+			get
+			{
+				if (s_persistentDataPath == null)
+					persistentDataPath = Path.Combine(AppContext.BaseDirectory, "persistent");
+				return s_persistentDataPath;
+			}
 			set
 			{
 				Directory.CreateDirectory(value);
