@@ -301,7 +301,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 
 			// Saving right after a report stops a restart from replaying the samples that were
 			// just reported.
-			PlayerPrefs.SetFloat(PERFORMANCE_EVENT_TIME_LEFT_KEY, (float)performanceEventTimeLeft);
+			PlayerPrefs.SetFloat(PERFORMANCE_EVENT_TIME_LEFT_KEY, performanceEventTimeLeft);
 			nextPerformanceTimeSave = Time.realtimeSinceStartup + performanceTimeSaveInterval;
 			this.SavePersistent<List<float>>(DELTA_TIMES_SERIALIZED_KEY, deltaTimes);
 		}
@@ -310,7 +310,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		// being killed.
 		if (Time.realtimeSinceStartup >= nextPerformanceTimeSave)
 		{
-			PlayerPrefs.SetFloat(PERFORMANCE_EVENT_TIME_LEFT_KEY, (float)performanceEventTimeLeft);
+			PlayerPrefs.SetFloat(PERFORMANCE_EVENT_TIME_LEFT_KEY, performanceEventTimeLeft);
 			nextPerformanceTimeSave = Time.realtimeSinceStartup + performanceTimeSaveInterval;
 			this.SavePersistent<List<float>>(DELTA_TIMES_SERIALIZED_KEY, deltaTimes);
 		}
@@ -355,12 +355,12 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		float oldStamina = PlayerPrefs.HasKey("AnalyticsLastStamina") ? PlayerPrefs.GetFloat("AnalyticsLastStamina") : StaminaManager.Instance.GetStaminaMax();
 		float staminaChange = before - oldStamina;
 		if (staminaChange > 0)
-			StaminaChangeTracking("energy", (float)staminaChange, before, "regeneration");
+			StaminaChangeTracking("energy", staminaChange, before, "regeneration");
 		else if (staminaChange < 0)
-			StaminaChangeTracking("energy", (float)staminaChange, before, "unknown");
+			StaminaChangeTracking("energy", staminaChange, before, "unknown");
 		PlayerPrefs.SetFloat("AnalyticsLastStamina", after);
 
-		StaminaChangeTracking("energy", (float)(after - before), after, source);
+		StaminaChangeTracking("energy", after - before, after, source);
 	}
 	private void QuickLootStaminaChanged(float before, float after, string source)
 	{
@@ -368,12 +368,12 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		float oldStamina = PlayerPrefs.HasKey("AnalyticsLastQuickLootStamina") ? PlayerPrefs.GetFloat("AnalyticsLastQuickLootStamina") : QuickLootStaminaManager.Instance.GetQuickLootStaminaMax();
 		float staminaChange = before - oldStamina;
 		if (staminaChange > 0)
-			StaminaChangeTracking("quickLootEnergy", (float)staminaChange, before, "regeneration");
+			StaminaChangeTracking("quickLootEnergy", staminaChange, before, "regeneration");
 		else if (staminaChange < 0)
-			StaminaChangeTracking("quickLootEnergy", (float)staminaChange, before, "unknown");
+			StaminaChangeTracking("quickLootEnergy", staminaChange, before, "unknown");
 		PlayerPrefs.SetFloat("AnalyticsLastQuickLootStamina", after);
 
-		StaminaChangeTracking("quickLootEnergy", (float)(after - before), after, source);
+		StaminaChangeTracking("quickLootEnergy", after - before, after, source);
 	}
 
 	/// <summary>
@@ -688,7 +688,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		trackingEvent.Payload["quest_power"] = sideQuest.power;
 		// The team-to-quest power ratio is clamped to [0, 1]. Team 800 against quest 1000 gives
 		// 0.8, and 1200 against 1000 gives 1.
-		trackingEvent.Payload["success_chance"] = Mathf.Clamp01(team_power / sideQuest.power); ;
+		trackingEvent.Payload["success_chance"] = Mathf.Clamp01(team_power / sideQuest.power);
 		trackingEvent.Payload["quest_length_hours"] = sideQuest.duration;
 
 		AddEvent(trackingEvent);
@@ -713,7 +713,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		float team_power = unitIDs.Sum(x => BlitzHelper.currentUser.units[x].displayPower);
 		trackingEvent.Payload["team_power"] = team_power;
 		trackingEvent.Payload["quest_power"] = sideQuest.power;
-		trackingEvent.Payload["success_chance"] = Mathf.Clamp01(team_power / sideQuest.power); ;
+		trackingEvent.Payload["success_chance"] = Mathf.Clamp01(team_power / sideQuest.power);
 		trackingEvent.Payload["quest_length_hours"] = sideQuest.duration;
 
 		trackingEvent.Payload["succeeded"] = userSideQuest.won;
@@ -802,7 +802,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 	/// </summary>
 	private void Save()
 	{
-		SavePersistent<QueueWrapper>("tracking_queue.dat", new QueueWrapper() { Queue = m_batch, offlineMinutes = (double)m_offlineMinutes, dropCounter = m_dropCounter });
+		SavePersistent<QueueWrapper>("tracking_queue.dat", new QueueWrapper() { Queue = m_batch, offlineMinutes = m_offlineMinutes, dropCounter = m_dropCounter });
 		m_queueChanged = false;
 		Log("Tracking Queue saved #" + m_batch.Count);
 		m_lastSaved = DateTime.Now;
