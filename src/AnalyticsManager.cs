@@ -406,8 +406,6 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 				Item db_item = DB.ItemDB.GetItem(item.Key);
 				if (db_item != null)
 				{
-					bool gained = item.Value >= 0;
-					int change = Mathf.Abs(item.Value);
 					switch (db_item.category)
 					{
 						case ItemCategory.KEY:
