@@ -765,10 +765,10 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		List<TrackingEventData> result = new List<TrackingEventData>();
 		if (m_dropCounter > 0)
 		{
-			double Drop_OfflineMinutes = m_lastFail.HasValue ? (DateTime.Now - m_lastFail.Value).TotalMinutes : 0;
+			double minutesSinceLastFail = m_lastFail.HasValue ? (DateTime.Now - m_lastFail.Value).TotalMinutes : 0;
 			TrackingEvent trackingEvent = new TrackingEvent("data_discarded");
 			trackingEvent.Payload["events_dropped"] = m_dropCounter;
-			trackingEvent.Payload["time_played_offline"] = (int)(m_offlineMinutes + Drop_OfflineMinutes);
+			trackingEvent.Payload["time_played_offline"] = (int)(m_offlineMinutes + minutesSinceLastFail);
 			TrackingEventData data = trackingEvent.GetData();
 			data.sid = BlitzPlayerPrefs.GetString("sessionID");
 			data.appversion = Application.version;
