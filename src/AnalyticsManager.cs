@@ -162,7 +162,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 			if (brawl != null)
 			{
 				Singleton<Analytics>.Instance.UpdateCommonMetric("pvp_league", brawl.tier);
-				BrawlUser brawlUser = Enumerable.FirstOrDefault(brawl.users, (x) => x.userID == BlitzHelper.currentUser.ID);
+				BrawlUser brawlUser = brawl.users.FirstOrDefault((x) => x.userID == BlitzHelper.currentUser.ID);
 				if (brawlUser != null)
 					Singleton<Analytics>.Instance.UpdateCommonMetric("pvp_league_rank", brawlUser.rank);
 			}
