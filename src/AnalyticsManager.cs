@@ -153,7 +153,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		{
 			DateTime today = DBTimeHelper.GetCurrentDBDateTime();
 			// creationTimestamp is Unix seconds in UTC, so 86400 gives 2 January 1970.
-			DateTime installDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(BlitzHelper.currentUser.creationTimestamp);
+			DateTime installDate = FirstOfJanuary1970.AddSeconds(BlitzHelper.currentUser.creationTimestamp);
 			// Whole days, floored: 2.9 days since install reports 2.
 			Singleton<Analytics>.Instance.UpdateCommonMetric("days_since_install", Mathf.FloorToInt((float)(today - installDate).TotalDays));
 			Singleton<Analytics>.Instance.UpdateCommonAttribute("user_id", BlitzHelper.currentUser.ID);
@@ -548,7 +548,7 @@ public class AnalyticsManager : Singleton<AnalyticsManager>
 		trackingEvent.Payload["action"] = action;
 		trackingEvent.Payload["tutorial_step"] = stepNumber;
 		DateTime today = DBTimeHelper.GetCurrentDBDateTime();
-		DateTime installDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(BlitzHelper.currentUser.creationTimestamp);
+		DateTime installDate = FirstOfJanuary1970.AddSeconds(BlitzHelper.currentUser.creationTimestamp);
 		trackingEvent.Payload["seconds_since_install"] = Mathf.FloorToInt((float)(today - installDate).TotalSeconds);
 		AddEvent(trackingEvent);
 	}
