@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The tracking component's own jobs: queue, save, flush, common data, performance, shutdown.
+/// What the tracking component does itself: queue, save, flush, common data, performance, shutdown.
 /// </summary>
 public class TrackingTests : GameTest
 {
